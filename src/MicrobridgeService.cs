@@ -319,7 +319,7 @@ namespace Welverel.Microbridge.Extensions.Services
 				parameters,
 				cancellationToken);
 
-			return result ?? Array.Empty<MicroServiceProperty>();
+			return result;
 		}
 
 		/// <summary>
@@ -360,7 +360,7 @@ namespace Welverel.Microbridge.Extensions.Services
 				parameters,
 				cancellationToken);
 
-			return result ?? Array.Empty<MicroServiceAddress>();
+			return result;
 		}
 
 		/// <summary>
@@ -431,6 +431,8 @@ namespace Welverel.Microbridge.Extensions.Services
 			var sign_str = sort_str.MD5Encrypt(LetterFormat.Uppercase);
 
 			httpClient.DefaultRequestHeaders.Add("bridge-sign", sign_str);
+			foreach (var item in header.Where(t => t.Key != "bridge-key"))
+				httpClient.DefaultRequestHeaders.Add(item.Key, item.Value);
 		}
 
 		/// <summary>
