@@ -122,7 +122,7 @@ namespace Welverel.Microbridge.Extensions.Services
 		public async Task<MicroService?> GetServiceByNoAsync(string no, CancellationToken cancellationToken = default)
 		{
 			return await GetCachedDataAsync(
-				cacheKey: GenerateCacheKey<MicroService>(no),
+				cacheKey: GenerateCacheKey<MicroService>($"no_{no}"),
 				fetchFunc: async t => await FetchServiceByNoAsync(no, cancellationToken: t),
 				cancellationToken
 			);
