@@ -314,12 +314,10 @@ namespace Welverel.Microbridge.Extensions.Services
 				["serviceid"] = serviceid
 			};
 
-			var result = await PostAsync<IEnumerable<MicroServiceProperty>>(
+			return await PostAsync<IEnumerable<MicroServiceProperty>>(
 				"/api/microservice/properties/getbyserviceid",
 				parameters,
 				cancellationToken);
-
-			return result;
 		}
 
 		/// <summary>
@@ -355,12 +353,10 @@ namespace Welverel.Microbridge.Extensions.Services
 			};
 
 
-			var result = await PostAsync<IEnumerable<MicroServiceAddress>>(
+			return await PostAsync<IEnumerable<MicroServiceAddress>>(
 				"/api/microservice/addresses/getbyserviceid",
 				parameters,
 				cancellationToken);
-
-			return result;
 		}
 
 		/// <summary>
@@ -378,7 +374,7 @@ namespace Welverel.Microbridge.Extensions.Services
 		{
 			try
 			{
-				// 使用正确的命名HttpClient名称"microservice"
+				// 使用命名HttpClient "microservice"
 				using var httpClient = httpClientFactory.CreateClient("microservice");
 				AddAuthenticationHeaders(httpClient);
 				var content = new FormUrlEncodedContent(data);
